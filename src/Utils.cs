@@ -8,6 +8,7 @@ using log4net;
 using GalnoTix.Components;
 using System.Net;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -27,7 +28,7 @@ namespace GalnoTix.Components
         private static string tempFileName = "";
         private static MainForm _formMain;
 
-        public const string DefaultDownloadJarUrl = "https://downloads.example/download/galnotix.jar";
+        public static readonly string DefaultDownloadJarUrl = ConfigurationManager.AppSettings["DownloadJarUrl"];
         public static void DownloadFile(string urlAddress, MainForm form)
         {
             try
@@ -208,7 +209,7 @@ namespace GalnoTix.Components
                         process.CancelOutputRead();
                     }
                 };
-                process.StartInfo.Arguments = "-Dfile.encoding=UTF-8 -Xmx1g -jar \"" + BasePath;
+                process.StartInfo.Arguments = "-Dfile.encoding=UTF-8 -Xmx1g -jar \"" + BasePath + "\"";
                 process.Start();
 
                 process.BeginOutputReadLine();
