@@ -17,7 +17,7 @@ namespace GalnoTix.Components
 
         public SocketListener()
         {
-            _listener = new TcpListener(IPAddress.Any, Port);
+            _listener = new TcpListener(IPAddress.Loopback, Port);
             _listener.Start();
         }
         
@@ -33,26 +33,33 @@ namespace GalnoTix.Components
                     using (StreamReader reader = new StreamReader(stream))
                     {
                         string responseString = await reader.ReadLineAsync(); // Asynchronous version [await keyword]
-                        if (!string.IsNullOrEmpty(responseString))
+                        try
                         {
-                            dynamic jsonResObj = JsonConvert.DeserializeObject(responseString);
-                            Log.Info("Metod Adı : " + Utils.GetCurrentMethod() + ", responseString : " + responseString); 
-                            if (jsonResObj != null && jsonResObj.metodName.ToString().Equals("Jar-Guncelle"))
+                            if (!string.IsNullOrEmpty(responseString))
                             {
-                                Utils.KillProcessByPort((int)jsonResObj.jarPort);
-                                Utils.DownloadFile(jsonResObj.downloadUrl.ToString(), form);
+                                dynamic jsonResObj = JsonConvert.DeserializeObject(responseString);
+                                Log.Info("Metod Adı : " + Utils.GetCurrentMethod() + ", responseString : " + responseString); 
+                                if (jsonResObj != null && jsonResObj.metodName.ToString().Equals("Jar-Guncelle"))
+                                {
+                                    Utils.KillProcessByPort((int)jsonResObj.jarPort);
+                                    Utils.DownloadFile(jsonResObj.downloadUrl.ToString(), form);
+                                }
+                                else if (jsonResObj != null && jsonResObj.metodName.ToString().Equals("Jar-Yeniden-Baslat"))
+                                {
+                                    Utils.JarRestart((int)jsonResObj.jarPort);
+                                }
+                                else if (jsonResObj != null && jsonResObj.metodName.ToString().Equals("Connector-Close"))
+                                {
+                                    Log.Info("Metod Adı : " + Utils.GetCurrentMethod() + "GalnoTix.exe den çıkış yapılıyor");
+                                    Dispose();
+                                    System.Windows.Forms.Application.Exit();
+                                    return;
+                                }
                             }
-                            else if (jsonResObj != null && jsonResObj.metodName.ToString().Equals("Jar-Yeniden-Baslat"))
-                            {
-                                Utils.JarRestart((int)jsonResObj.jarPort);
-                            }
-                            else if (jsonResObj != null && jsonResObj.metodName.ToString().Equals("Connector-Close"))
-                            {
-                                Log.Info("Metod Adı : " + Utils.GetCurrentMethod() + "GalnoTix.exe den çıkış yapılıyor");
-                                Dispose();
-                                System.Windows.Forms.Application.Exit();
-                                return;
-                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error("Metod Name : " + Utils.GetCurrentMethod() + ", Hata : " + ex, ex);
                         }
                     }
                 }

@@ -80,6 +80,13 @@ namespace GalnoTix.Components
         {
             Sw.Reset();
 
+            if (e.Error != null)
+            {
+                Log.Error("Metod Adı : " + GetCurrentMethod() + ", İndirme hatası." + e.Error, e.Error);
+                MessageBox.Show(@"GalnoTix indirilemedi: " + e.Error.Message, @"GalnoTix", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Application.Exit();
+                return;
+            }
             Log.Info("Metod Adı : " + GetCurrentMethod() + ", İndirme tamamlandı." + tempFileName);
 
             Thread.Sleep(1000);
@@ -107,7 +114,10 @@ namespace GalnoTix.Components
             {
             }
 
-            RunJar();
+            if (!RunJar())
+            {
+                return;
+            }
 
             _formMain.Invoke((Action)_formMain.SetGuncellemeTamamlandiOptions);
 
@@ -164,7 +174,10 @@ namespace GalnoTix.Components
             {
                 Log.Info("Metod Adı : " + GetCurrentMethod() + ", metoduna girildi. Params : jarPort : " + jarPort);
                 KillProcessByPort(jarPort);
-                RunJar();
+                if (!RunJar())
+                {
+                    return;
+                }
                 Log.Info("Metod Adı : " + GetCurrentMethod() + ", GalnoTix Yeniden Başlatıldı.");
             }
             catch (Exception ex)
@@ -173,7 +186,7 @@ namespace GalnoTix.Components
                 MessageBox.Show(ex.Message, @"GalnoTix", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
-        public static void RunJar(MainForm form = null)
+        public static bool RunJar(MainForm form = null)
         {
             var javaVersionCheck = CheckJavaAndVersion();
 
@@ -235,6 +248,10 @@ namespace GalnoTix.Components
                         break;
                     }
                 }
+                if (!jarCalistiMi)
+                {
+                    throw new Exception("GalnoTix uygulaması başlatılamadı, zaman aşımı.");
+                }
             }
             catch (Exception ex)
             {
@@ -270,6 +287,7 @@ namespace GalnoTix.Components
                     }
                 }
             }
+            return jarCalistiMi;
         }
         public static void KillProcessByPort(int port)
         {
@@ -408,13 +426,16 @@ namespace GalnoTix.Components
                     CreateNoWindow = true,
                 };
 
-                var process = new Process { StartInfo = startInfo };
-                process.Start();
+                using (var process = new Process { StartInfo = startInfo })
+                {
+                    process.Start();
 
-                var version = process.StandardError.ReadLine();
+                    var version = process.StandardError.ReadLine();
+                    process.WaitForExit();
 
-                Log.Info("Metod Adı : " + GetCurrentMethod() + ", metodu Java versiyon : " + version);
-                return version;
+                    Log.Info("Metod Adı : " + GetCurrentMethod() + ", metodu Java versiyon : " + version);
+                    return version;
+                }
             }
             catch (Exception ex)
             {

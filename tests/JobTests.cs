@@ -82,6 +82,7 @@ namespace GalnoTix.Tests
 
             WaitFor(() => Logged("Jar başarılıyla çalıştırıldı"));
             Assert.True(Listening(JarPort));
+            Assert.False(Listening(SocketListenerPort, "127.0.0.2"));
         }
 
         [Fact]
@@ -127,6 +128,18 @@ namespace GalnoTix.Tests
         }
 
         [Fact]
+        public void JarGuncelle_FailedDownload_KeepsTheJar()
+        {
+            StartWithRunningJar();
+
+            Send("{\"metodName\":\"Jar-Guncelle\",\"jarPort\":" + JarPort + ",\"downloadUrl\":\"http://127.0.0.1:18000/yok.jar\"}");
+
+            Assert.True(ProgramExited.WaitOne(TimeSpan.FromSeconds(60)));
+            Assert.Equal(File.ReadAllBytes(StandInJar), File.ReadAllBytes(JarPath));
+            Assert.False(Logged("GalnoTix Güncellendi."));
+        }
+
+        [Fact]
         public void JarYenidenBaslat_StartsTheJarAgain()
         {
             StartWithRunningJar();
@@ -137,6 +150,25 @@ namespace GalnoTix.Tests
             WaitFor(() => Logged("GalnoTix Yeniden Başlatıldı."));
             Assert.NotEqual(oldPid, JarPids().Single());
             Assert.True(Listening(JarPort));
+        }
+
+        [Fact]
+        public void JarYenidenBaslat_JarThatDoesNotStartInTime_IsAFailure()
+        {
+            StartWithRunningJar();
+            Environment.SetEnvironmentVariable("STARTUP_DELAY", "70");
+            try
+            {
+                Send("{\"metodName\":\"Jar-Yeniden-Baslat\",\"jarPort\":" + JarPort + "}");
+
+                Assert.True(ProgramExited.WaitOne(TimeSpan.FromSeconds(90)));
+                Assert.True(Logged("zaman aşımı"));
+                Assert.False(Logged("GalnoTix Yeniden Başlatıldı."));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STARTUP_DELAY", null);
+            }
         }
 
         [Fact]
@@ -163,6 +195,18 @@ namespace GalnoTix.Tests
             Assert.True(ProgramExited.WaitOne(TimeSpan.FromSeconds(60)));
             Assert.False(Logged("KillProcessByPort"));
             Assert.False(Logged("Hata : "));
+        }
+
+        [Fact]
+        public void InvalidMessages_ListenerKeepsServing()
+        {
+            StartWithRunningJar();
+
+            Send("bozuk");
+            Send("{\"jarPort\":" + JarPort + "}");
+            Send("{\"metodName\":\"Connector-Close\"}");
+
+            Assert.True(ProgramExited.WaitOne(TimeSpan.FromSeconds(60)));
         }
 
         [Fact]
@@ -248,11 +292,11 @@ namespace GalnoTix.Tests
             return Logs.GetEvents().Any(e => e.RenderedMessage.Contains(text));
         }
 
-        private static bool Listening(int port)
+        private static bool Listening(int port, string host = "127.0.0.1")
         {
             try
             {
-                using (new TcpClient("127.0.0.1", port))
+                using (new TcpClient(host, port))
                 {
                     return true;
                 }
