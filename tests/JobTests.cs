@@ -233,6 +233,7 @@ namespace GalnoTix.Tests
             }
             _running = false;
             _downloadServer.Kill();
+            WaitFor(() => !Listening(18000));
             foreach (var pid in JarPids())
             {
                 Process.GetProcessById(pid).Kill();
@@ -307,11 +308,25 @@ namespace GalnoTix.Tests
             }
         }
 
+        // Read from /proc, not with jps: a jps started here while the program's own jps ran (FormClosing) has now and then
+        // left both unreaped under Mono, so that the program's WaitForExit never returned.
         private static List<int> JarPids()
         {
-            var jps = Process.Start(new ProcessStartInfo("jps", "-l") { UseShellExecute = false, RedirectStandardOutput = true });
-            var lines = jps.StandardOutput.ReadToEnd().Split('\n');
-            return lines.Where(l => l.Contains("galnotix.jar")).Select(l => int.Parse(l.Split(' ')[0])).ToList();
+            var pids = new List<int>();
+            foreach (var dir in Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(char.IsDigit)))
+            {
+                try
+                {
+                    if (File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("galnotix.jar"))
+                    {
+                        pids.Add(int.Parse(Path.GetFileName(dir)));
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            }
+            return pids;
         }
 
         private static void WaitFor(Func<bool> condition)
