@@ -1,11 +1,9 @@
 using System;
-using System.CodeDom;
 using System.IO;
 using System.Windows.Forms;
 using System.Reflection;
 using Microsoft.Win32;
 using log4net;
-using GalnoTix.Components;
 using System.Net;
 using System.ComponentModel;
 using System.Configuration;
