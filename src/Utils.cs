@@ -487,8 +487,6 @@ namespace GalnoTix.Components
         {
             try
             {
-                var processes = Process.GetProcessesByName(type);
-
                 var startInfo = new ProcessStartInfo("jps", "-ml")
                 {
                     CreateNoWindow = true,
