@@ -358,10 +358,10 @@ namespace GalnoTix.Components
 
             if (sf != null)
             {
-                var currentMethodName = sf.GetMethod();
-                if (currentMethodName != null)
+                var currentMethod = sf.GetMethod();
+                if (currentMethod != null)
                 {
-                    methodName = currentMethodName.Name;
+                    methodName = currentMethod.Name;
                 }
             }
 
@@ -519,8 +519,8 @@ namespace GalnoTix.Components
                     var linePid = int.Parse(line.Trim().Split(' ')[0]);
                     if (linePid != -1)
                     {
-                        var process2 = Process.GetProcessById(linePid);
-                        process2.Kill();
+                        var jarProcess = Process.GetProcessById(linePid);
+                        jarProcess.Kill();
                         Log.Info($"Metod Adı : {GetCurrentMethod()}, metodu {linePid} no'lu jar uygulaması kill edildi");
                     }
                 }
